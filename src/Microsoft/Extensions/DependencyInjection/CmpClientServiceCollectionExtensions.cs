@@ -10,6 +10,7 @@
  */
 using System.Threading;
 using System;
+using System.Collections.Generic;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
@@ -102,6 +103,7 @@ public static class CmpClientServiceCollectionExtensions
 
     private static IServiceCollection TryAddCmpClient(this IServiceCollection services)
     {
+        services.AddMemoryCache();
         services.ConfigureOptions<LegacyConfiguration>();
         // Transient because each pipeline the factory builds needs its own handler instances; a
         // delegating handler's inner handler cannot be reassigned once it has sent a request.

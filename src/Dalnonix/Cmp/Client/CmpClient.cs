@@ -47,13 +47,13 @@ internal class CmpClient : ICmpClient, ICmpLineageClient, ICmpAssetClient
 
     public virtual async Task<T> SendAsync<T>(string relativeUri, HttpMethod method, object extraData)
     {
-        // Only the credential fields are copied; OrgSSOId stays unset on this path.
         var cmpClientOption = new CmpClientOptionsBase
         {
             ClientId = _defaultOptions.ClientId,
             ClientSecret = _defaultOptions.ClientSecret,
             DegradedMode = _defaultOptions.DegradedMode,
             UserSSOId = _defaultOptions.UserSSOId,
+            OrgSSOId = _defaultOptions.OrgSSOId,
         };
 
         return await SendAsync<T>(CmpOpenApiClientNamed, _defaultOptions.TokenUrl, cmpClientOption, relativeUri, method, extraData);
@@ -68,12 +68,12 @@ internal class CmpClient : ICmpClient, ICmpLineageClient, ICmpAssetClient
         var request = new HttpRequestMessage(method, relativeUri);
         var httpClient = _httpClientFactory.CreateClient(httpClientName);
         // In development only: when the last segment of CmpApiUrl contains organizations, the base
-        // becomes that URL plus a slash plus OrgSSOId, e.g. .../organizations with org1 gives
-        // .../organizations/org1. CreateClient returns a new HttpClient on each call, so the
+        // becomes that URL plus a slash plus OrgSSOId and a slash, e.g. .../organizations with org1
+        // gives .../organizations/org1/. CreateClient returns a new HttpClient on each call, so the
         // change lasts only for this request.
         if (IsDevelopment() && new Uri(_multiInstancesOptions.CmpApiUrl).Segments.Last().Contains("organizations"))
         {
-            httpClient.BaseAddress = new Uri(AppendTrailingSlash(_multiInstancesOptions.CmpApiUrl) + cmpClientOptions.OrgSSOId);
+            httpClient.BaseAddress = new Uri(AppendTrailingSlash(AppendTrailingSlash(_multiInstancesOptions.CmpApiUrl) + cmpClientOptions.OrgSSOId));
         }
         // The token request reuses this HttpClient, so it also passes through the JSON and
         // redirect handlers; its absolute token URL ignores BaseAddress.

@@ -187,11 +187,11 @@ internal class CmpRedirectHandler : DelegatingHandler
     /// Builds a new message for the target URI with the same method, version, options and headers;
     /// Content is the same object, not a copy. Authorization and X-USER-SSO-ID are left out when
     /// the scheme, host or port differ, so a redirect to another host loses them while one to
-    /// another path keeps them.
+    /// another path keeps them. A relative target resolves against the original request's URI.
     /// </summary>
     public static HttpRequestMessage CloneRequest(HttpRequestMessage req, Uri redirectedUri = null)
     {
-        var targetUri = redirectedUri ?? req.RequestUri;
+        var targetUri = redirectedUri == null ? req.RequestUri : new Uri(req.RequestUri, redirectedUri);
         var sameOrigin = IsSameOrigin(req.RequestUri, targetUri);
         var result = new HttpRequestMessage(req.Method, targetUri);
         result.Content = req.Content;

@@ -3,7 +3,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -90,7 +89,7 @@ public class DevelopmentRoutingTests
             using var host = Build(settings);
             var client = host.Get<ICmpClient>();
             CmpClientOptionsBase Org(string id) => new() { ClientId = "other-client", ClientSecret = "other-secret", OrgSSOId = id };
-            Task<string[]> ListAsync(string org) => client.SendAsync<JsonElement>(Org(org), "asset-lineages", HttpMethod.Get, null).ContinueWith(t => TestHosts.Ids(t.Result));
+            async Task<string[]> ListAsync(string org) => TestHosts.Ids(await client.SendAsync<JsonElement>(Org(org), "asset-lineages", HttpMethod.Get, null));
 
             var tracked = await client.PostAsync<JsonElement>(Org("org1"), "assets/10/lineages", null);
             Assert.Contains(tracked.GetProperty("id").GetString(), await ListAsync("org1"));

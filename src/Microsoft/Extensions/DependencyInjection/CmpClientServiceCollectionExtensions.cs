@@ -175,6 +175,7 @@ internal class CmpRedirectHandler : DelegatingHandler
         {
             // Perform a redirect
             request = CloneRequest(request, response.Headers.Location);
+            response.Dispose();
             // This goes to base.SendAsync, not back through this method, so only one redirect is
             // followed; a second 3xx is returned as is.
             response = await base.SendAsync(request, cancellationToken);

@@ -110,11 +110,9 @@ public static class CmpClientServiceCollectionExtensions
         services.TryAddTransient<CmpJsonContentHandler>();
         services.TryAddTransient<CmpRedirectHandler>();
 
-        var namedClietn = CmpClient.CmpOpenApiClientNamed;
-
         // Automatic redirects are off on the primary handler so that 3xx responses reach
         // CmpRedirectHandler, which resends them with the same method and body.
-        services.AddHttpClient(namedClietn, (sp, client) =>
+        services.AddHttpClient(CmpClient.CmpOpenApiClientNamed, (sp, client) =>
             {
                 var options = sp.GetRequiredService<IOptions<CmpClientOptions>>().Value;
                 client.BaseAddress = new Uri(options.ApiUrl);
